@@ -87,20 +87,8 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
     }
 
     /// <inheritdoc />
-    public async Task<HttpResponseMessage> GetImageResponse(string url, CancellationToken cancellationToken)
-    {
-        var data = await _client.GetImageBytesAsync(url, cancellationToken).ConfigureAwait(false);
-        if (data is null)
-        {
-            // A missing image is reported as 404 rather than thrown.
-            return new HttpResponseMessage(HttpStatusCode.NotFound);
-        }
-
-        var content = new ByteArrayContent(data);
-        // The content type is always image/jpeg, whatever the bytes are.
-        content.Headers.ContentType = new MediaTypeHeaderValue("image/jpeg");
-        return new HttpResponseMessage(HttpStatusCode.OK) { Content = content };
-    }
+    public Task<HttpResponseMessage> GetImageResponse(string url, CancellationToken cancellationToken)
+        => ImageResponseFactory.FromUrlAsync(_client, url, cancellationToken);
 
     private async Task<List<(string Url, ImageType Type, int Size)>> GetAudioCoversAsync(
         Audio audio,
@@ -143,7 +131,7 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
 
         return match is null
             ? new List<(string, ImageType, int)>()
-            : Collect(match.Value.Item.CoverUri ?? match.Value.Item.Albums.FirstOrDefault()?.CoverUri, ImageType.Primary);
+            : Collect(match.Value.Track.CoverUri ?? match.Value.Track.Albums.FirstOrDefault()?.CoverUri, ImageType.Primary);
     }
 
     private async Task<List<(string Url, ImageType Type, int Size)>> GetAlbumCoversAsync(
@@ -168,7 +156,7 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
         var match = MatchScoring.FindBestAlbum(albums, album.Name, album.AlbumArtists, album.ProductionYear, config.MatchThreshold);
         return match is null
             ? new List<(string, ImageType, int)>()
-            : Collect(match.Value.Item.CoverUri, ImageType.Primary);
+            : Collect(match.Value.Album.CoverUri, ImageType.Primary);
     }
 
     private async Task<List<(string Url, ImageType Type, int Size)>> GetArtistCoversAsync(MusicArtist artist, CancellationToken cancellationToken)

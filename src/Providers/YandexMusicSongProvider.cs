@@ -5,6 +5,7 @@ using Jellyfin.Plugin.YandexMusic.Yandex;
 using MediaBrowser.Controller.Entities.Audio;
 using MediaBrowser.Controller.Library;
 using MediaBrowser.Controller.Providers;
+using MediaBrowser.Model.Entities;
 using MediaBrowser.Model.Providers;
 using Microsoft.Extensions.Logging;
 
@@ -46,15 +47,15 @@ public class YandexMusicSongProvider :
 
         // Without a plugin instance, the lookup runs on default settings rather than failing.
         var config = Plugin.Instance?.Configuration ?? new PluginConfiguration();
-        if (!config.HasToken)
+        if (!config.EnableSongMetadata || !YandexMusicClient.HasToken)
         {
-            _logger.LogDebug("Yandex Music metadata lookup skipped: no token configured");
+            _logger.LogDebug("Yandex Music metadata lookup skipped: disabled or no token configured");
             return result;
         }
 
         // Each early return leaves HasMetadata false, so the server treats the item as having no
         // match from this provider.
-        var track = await ResolveTrackAsync(info, config, info.Name, info.Artists, info.AlbumArtists.FirstOrDefault(), cancellationToken).ConfigureAwait(false);
+        var track = await ResolveTrackAsync(info, config, info.Name, info.Artists, info.Album, cancellationToken).ConfigureAwait(false);
         if (track is null)
         {
             _logger.LogDebug("No Yandex Music match for \"{Name}\"", info.Name);
@@ -68,15 +69,23 @@ public class YandexMusicSongProvider :
             ? null
             : await _client.GetAlbumWithTracksAsync(album.Id, cancellationToken).ConfigureAwait(false);
         var (trackNumber, discNumber) = FindPosition(albumDetails, track.Id);
-        // Credits cost one extra request per track and are fetched only when rich metadata is
-        // enabled.
-        var credits = config.EnableRichMetadata
+        // Credits cost one extra request per track and are fetched only when credits are enabled.
+        var credits = config.EnableCredits
             ? await _client.GetTrackSupplementsAsync(track.Id, cancellationToken).ConfigureAwait(false)
             : null;
 
         result.HasMetadata = true;
         result.Item = Mapping.ToAudio(track, discNumber, trackNumber, albumDetails, credits);
         result.QueriedById = true;
+
+        if (!string.IsNullOrEmpty(info.Path))
+        {
+            var item = result.Item;
+            ArtistCache.Set(info.Path, item.Artists.ToArray());
+            AlbumArtistCache.Set(info.Path, item.AlbumArtists.ToArray());
+            ProviderIdCache.Set(info.Path, (item.GetProviderId(YandexProviderIds.Track)!, item.GetProviderId(YandexProviderIds.Album), item.GetProviderId(YandexProviderIds.Artist)));
+            GenreCache.Set(info.Path, item.Genres);
+        }
 
         return result;
     }
