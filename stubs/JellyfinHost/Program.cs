@@ -10,7 +10,6 @@
 //   images track|album|artist <name> [artist] job 7
 //   lyrics <title> <artist> [album]          job 8
 using System.Globalization;
-using System.Text.Json;
 using Jellyfin.Plugin.YandexMusic;
 using Jellyfin.Plugin.YandexMusic.Configuration;
 using Jellyfin.Plugin.YandexMusic.Providers;
@@ -271,6 +270,7 @@ static async Task Serve(string[] args, string dataDir)
     builder.Services.AddControllers()
         .AddApplicationPart(typeof(Plugin).Assembly)
         .AddJsonOptions(o => o.JsonSerializerOptions.PropertyNamingPolicy = null);
+    builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
     builder.Services.AddAuthorization(o => o.AddPolicy("RequiresElevation", policy => policy.RequireAssertion(_ => true)));
     var app = builder.Build();
     var plugin = app.Services.GetRequiredService<Plugin>();
@@ -293,7 +293,7 @@ static async Task Serve(string[] args, string dataDir)
     app.MapGet("/web/{file}", (string file) => file is "jellyfin-apiclient.js" or "dashboard.js"
         ? Results.File(Path.Combine(AppContext.BaseDirectory, file), "text/javascript")
         : Results.NotFound());
-    app.MapGet("/Plugins/{id:guid}/Configuration", (Guid id) => id == plugin.Id ? Results.Json(plugin.Configuration, (JsonSerializerOptions?)null) : Results.NotFound());
+    app.MapGet("/Plugins/{id:guid}/Configuration", (Guid id) => id == plugin.Id ? Results.Json(plugin.Configuration) : Results.NotFound());
     app.MapPost("/Plugins/{id:guid}/Configuration", async (Guid id, HttpRequest request) =>
     {
         if (id != plugin.Id)
