@@ -85,40 +85,11 @@ switch (verb)
             AlbumArtists = Arg(1) is { } artist ? [artist] : [],
             Year = int.TryParse(Arg(2), CultureInfo.InvariantCulture, out var year) ? year : null,
         };
-        var provider = services.GetRequiredService<YandexMusicAlbumProvider>();
-        var result = await provider.GetMetadata(info, none);
-        Console.WriteLine("== album metadata (job 3)");
-        if (result.HasMetadata)
-        {
-            PrintItem(result.Item);
-        }
-        else
-        {
-            Console.WriteLine("No match.");
-        }
-
-        Console.WriteLine("== album search (job 4)");
-        return PrintResults(await provider.GetSearchResults(info, none)) | (result.HasMetadata ? 0 : 1);
+        return await MetadataThenSearch(services.GetRequiredService<YandexMusicAlbumProvider>(), info, "album", 3);
     }
 
     case "artist" when Arg(0) is { } name:
-    {
-        var info = new ArtistInfo { Name = name };
-        var provider = services.GetRequiredService<YandexMusicArtistProvider>();
-        var result = await provider.GetMetadata(info, none);
-        Console.WriteLine("== artist metadata (job 5)");
-        if (result.HasMetadata)
-        {
-            PrintItem(result.Item);
-        }
-        else
-        {
-            Console.WriteLine("No match.");
-        }
-
-        Console.WriteLine("== artist search (job 6)");
-        return PrintResults(await provider.GetSearchResults(info, none)) | (result.HasMetadata ? 0 : 1);
-    }
+        return await MetadataThenSearch(services.GetRequiredService<YandexMusicArtistProvider>(), new ArtistInfo { Name = name }, "artist", 5);
 
     case "images" when Arg(1) is { } name:
     {
@@ -173,6 +144,25 @@ switch (verb)
 
     default:
         return Usage();
+}
+
+static async Task<int> MetadataThenSearch<TItem, TInfo>(IRemoteMetadataProvider<TItem, TInfo> provider, TInfo info, string kind, int job)
+    where TItem : BaseItem, IHasLookupInfo<TInfo>, new()
+    where TInfo : ItemLookupInfo, new()
+{
+    var result = await provider.GetMetadata(info, CancellationToken.None);
+    Console.WriteLine($"== {kind} metadata (job {job})");
+    if (result.HasMetadata)
+    {
+        PrintItem(result.Item);
+    }
+    else
+    {
+        Console.WriteLine("No match.");
+    }
+
+    Console.WriteLine($"== {kind} search (job {job + 1})");
+    return PrintResults(await provider.GetSearchResults(info, CancellationToken.None)) | (result.HasMetadata ? 0 : 1);
 }
 
 static int Usage()
