@@ -45,8 +45,8 @@ public static class Mapping
 
         ApplyRelease(audio, album, config);
 
-        // One "role: name, name" line a role.
-        if (config.EnableCredits && credits is { Count: > 0 })
+        // One "role: name, name" line a role; the song job fetches credits only when they are enabled.
+        if (credits is { Count: > 0 })
         {
             audio.Overview = string.Join('\n', credits.GroupBy(c => c.Role).Select(g => $"{g.Key}: {string.Join(", ", g.Select(c => c.Name))}"));
         }

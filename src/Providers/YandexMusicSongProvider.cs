@@ -78,6 +78,7 @@ public class YandexMusicSongProvider :
         result.Item = Mapping.ToAudio(track, discNumber, trackNumber, albumDetails, credits);
         result.QueriedById = true;
 
+        // Jellyfin keeps the file's own tags over this result, so the custom provider applies these.
         if (!string.IsNullOrEmpty(info.Path))
         {
             var item = result.Item;
