@@ -117,11 +117,14 @@ public class YandexMusicClient
             return null;
         }
 
-        var bytes = await GetImageBytesAsync(download.DownloadUrl, cancellationToken).ConfigureAwait(false);
+        var bytes = await GetBytesAsync(download.DownloadUrl, cancellationToken).ConfigureAwait(false);
         return bytes is null ? null : Encoding.UTF8.GetString(bytes);
     }
 
-    public async Task<byte[]?> GetImageBytesAsync(string url, CancellationToken cancellationToken)
+    public Task<byte[]?> GetImageBytesAsync(string url, CancellationToken cancellationToken)
+        => GetBytesAsync(url, cancellationToken);
+
+    private async Task<byte[]?> GetBytesAsync(string url, CancellationToken cancellationToken)
     {
         using var response = await SendAsync(HttpMethod.Get, url, null, cancellationToken).ConfigureAwait(false);
         return response is { IsSuccessStatusCode: true } ? await response.Content.ReadAsByteArrayAsync(cancellationToken).ConfigureAwait(false) : null;
