@@ -31,10 +31,11 @@ public static partial class TextMatch
         normalized = ParenthesesRegex().Replace(normalized, " ");
         normalized = BracketsRegex().Replace(normalized, " ");
 
-        // Cut off a trailing featured-artist mention even without parentheses.
-        var featIndex = normalized.IndexOf(" feat", System.StringComparison.Ordinal);
+        // Cut off a trailing featured-artist mention ("feat", "feat.", "featuring") even without
+        // parentheses; a word that only begins with those letters, such as "feather", stays.
+        var featIndex = FeaturingRegex().Match(normalized).Index;
         // Requiring a position above zero means this cut never empties a string that starts with "
-        // feat".
+        // feat", and also skips the no-match case, whose index is 0.
         if (featIndex > 0)
         {
             normalized = normalized[..featIndex];
@@ -239,4 +240,7 @@ public static partial class TextMatch
 
     [GeneratedRegex(@"\[[^\]]*\]", RegexOptions.CultureInvariant)]
     private static partial Regex BracketsRegex();
+
+    [GeneratedRegex(@" feat(uring)?\b", RegexOptions.CultureInvariant)]
+    private static partial Regex FeaturingRegex();
 }
