@@ -102,7 +102,7 @@ namespace Jellyfin.Plugin.YandexMusic.Providers
                 info.AlbumArtists,
                 info.Year,
                 config.MatchThreshold);
-            return match?.Item1;
+            return match?.Album;
         }
 
         private async Task<List<AlbumDto>> SearchAlbumsAsync(AlbumInfo info, CancellationToken cancellationToken)

@@ -62,23 +62,23 @@ namespace Jellyfin.Plugin.YandexMusic.Providers
                 // The cached track ID always overwrites the stored one. Album and artist IDs are
                 // written only when the cached value is non-blank, so blank cache entries never
                 // clear existing IDs.
-                if (!string.Equals(item.GetProviderId("YandexMusicTrack"), cachedIds.Item1, StringComparison.Ordinal))
+                if (!string.Equals(item.GetProviderId("YandexMusicTrack"), cachedIds.Track, StringComparison.Ordinal))
                 {
-                    item.SetProviderId("YandexMusicTrack", cachedIds.Item1);
+                    item.SetProviderId("YandexMusicTrack", cachedIds.Track);
                     updateType |= ItemUpdateType.MetadataEdit;
                 }
 
-                if (!string.IsNullOrWhiteSpace(cachedIds.Item2)
-                    && !string.Equals(item.GetProviderId("YandexMusicAlbum"), cachedIds.Item2, StringComparison.Ordinal))
+                if (!string.IsNullOrWhiteSpace(cachedIds.Album)
+                    && !string.Equals(item.GetProviderId("YandexMusicAlbum"), cachedIds.Album, StringComparison.Ordinal))
                 {
-                    item.SetProviderId("YandexMusicAlbum", cachedIds.Item2);
+                    item.SetProviderId("YandexMusicAlbum", cachedIds.Album);
                     updateType |= ItemUpdateType.MetadataEdit;
                 }
 
-                if (!string.IsNullOrWhiteSpace(cachedIds.Item3)
-                    && !string.Equals(item.GetProviderId("YandexMusicArtist"), cachedIds.Item3, StringComparison.Ordinal))
+                if (!string.IsNullOrWhiteSpace(cachedIds.Artist)
+                    && !string.Equals(item.GetProviderId("YandexMusicArtist"), cachedIds.Artist, StringComparison.Ordinal))
                 {
-                    item.SetProviderId("YandexMusicArtist", cachedIds.Item3);
+                    item.SetProviderId("YandexMusicArtist", cachedIds.Artist);
                     updateType |= ItemUpdateType.MetadataEdit;
                 }
             }
