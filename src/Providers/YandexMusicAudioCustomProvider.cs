@@ -23,9 +23,9 @@ namespace Jellyfin.Plugin.YandexMusic.Providers
 
             var artists = NormalizeArtists(item.Artists);
             // A cached entry replaces the tag artists entirely instead of merging with them.
-            if (ArtistCache.TryGet(item.Path, out var semicolonArtists))
+            if (ArtistCache.TryGet(item.Path, out var cachedArtists))
             {
-                artists = NormalizeArtists(semicolonArtists);
+                artists = NormalizeArtists(cachedArtists);
             }
 
             // The ordinal comparison makes case-only or order-only differences count as edits.
@@ -36,9 +36,9 @@ namespace Jellyfin.Plugin.YandexMusic.Providers
             }
 
             string[] albumArtists;
-            if (AlbumArtistCache.TryGet(item.Path, out var semicolonAlbum))
+            if (AlbumArtistCache.TryGet(item.Path, out var cachedAlbumArtists))
             {
-                albumArtists = NormalizeArtists(semicolonAlbum);
+                albumArtists = NormalizeArtists(cachedAlbumArtists);
             }
             else
             {

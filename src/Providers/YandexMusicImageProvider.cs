@@ -150,8 +150,8 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
 
         // Only the first album artist goes into the query, but all album artists are passed to
         // scoring.
-        var artists = album.AlbumArtists.FirstOrDefault();
-        var query = string.IsNullOrWhiteSpace(artists) ? album.Name : $"{artists} {album.Name}";
+        var artist = album.AlbumArtists.FirstOrDefault();
+        var query = string.IsNullOrWhiteSpace(artist) ? album.Name : $"{artist} {album.Name}";
         var albums = await _client.SearchAlbumsAsync(query, cancellationToken).ConfigureAwait(false);
         var match = MatchScoring.FindBestAlbum(albums, album.Name, album.AlbumArtists, album.ProductionYear, config.MatchThreshold);
         return match is null
@@ -192,7 +192,7 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
         // True once a Primary has been emitted. The first usable URI becomes Primary and every
         // later one becomes a Backdrop. Order therefore decides the primary: info covers first,
         // then the artist cover, then OgImage.
-        var first = false;
+        var hasPrimary = false;
         // Blank URIs are dropped and exact duplicates, compared ordinally on the raw URI, are kept
         // only once. For example, if the artist cover repeats an info cover, it yields no extra
         // backdrop.
@@ -206,8 +206,8 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
                 continue;
             }
 
-            covers.Add((url, first ? ImageType.Backdrop : ImageType.Primary, 1000));
-            first = true;
+            covers.Add((url, hasPrimary ? ImageType.Backdrop : ImageType.Primary, 1000));
+            hasPrimary = true;
         }
 
         return covers;
