@@ -49,7 +49,7 @@ namespace Jellyfin.Plugin.YandexMusic.Providers
                     // The image prefers the cover URI and falls back to OgImage. The key
                     // "YandexMusicArtist" must match the artist external ID and the key read in
                     // ResolveArtistAsync.
-                    var searchResult = new RemoteSearchResult
+                    results.Add(new RemoteSearchResult
                     {
                         Name = artist.Name,
                         ImageUrl = YandexMusicClient.BuildCoverUrl(artist.Cover?.Uri ?? artist.OgImage, 300),
@@ -58,9 +58,7 @@ namespace Jellyfin.Plugin.YandexMusic.Providers
                             ["YandexMusicArtist"] = artist.Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         },
                         SearchProviderName = Name,
-                    };
-
-                    results.Add(searchResult);
+                    });
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)

@@ -196,7 +196,7 @@ public class YandexMusicImageProvider : IRemoteImageProvider, IHasOrder
         // Blank URIs are dropped and exact duplicates, compared ordinally on the raw URI, are kept
         // only once. For example, if the artist cover repeats an info cover, it yields no extra
         // backdrop.
-        foreach (var uri in uris.Where(u => !string.IsNullOrWhiteSpace(u)).Distinct(StringComparer.Ordinal)!)
+        foreach (var uri in uris.Where(u => !string.IsNullOrWhiteSpace(u)).Distinct(StringComparer.Ordinal))
         {
             var url = YandexMusicClient.BuildCoverUrl(uri, 1000);
             // A URI that cannot be turned into a URL is skipped and does not use up the Primary
