@@ -9,12 +9,12 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace Jellyfin.Plugin.YandexMusic.Tests;
 
-/// <summary>One test a job of shared/DESIGN.md, through the plugin as the host stand-in joins it.</summary>
+/// <summary>One test a job, through the plugin as the host stand-in joins it.</summary>
 [Collection("jellyfin")]
 public class JobTests(JellyfinFixture host)
 {
     [Fact]
-    public async Task Job01SongMetadataMatchesTheRightOfTwoSameTitledTracks()
+    public async Task SongMetadataMatchesTheRightOfTwoSameTitledTracks()
     {
         var path = host.AudioFile("lighthouse.wav", 241, "Маяк", "Северный Ветер");
         var result = await host.Get<YandexMusicSongProvider>().GetMetadata(new SongInfo { Name = "Маяк", Artists = ["Северный Ветер"], Path = path }, default);
@@ -31,7 +31,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job02IdentifySearchesByTheFileTags()
+    public async Task IdentifySearchesByTheFileTags()
     {
         var path = host.AudioFile("track01.wav", 198, "Лёд", "Северный Ветер");
         var results = await host.Get<YandexMusicSongProvider>().GetSearchResults(new SongInfo { Name = "track01", Path = path }, default);
@@ -42,7 +42,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job03AlbumMetadata()
+    public async Task AlbumMetadata()
     {
         var result = await host.Get<YandexMusicAlbumProvider>().GetMetadata(new AlbumInfo { Name = "Огни", AlbumArtists = ["Полярная Ночь"] }, default);
 
@@ -55,7 +55,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job04AlbumSearch()
+    public async Task AlbumSearch()
     {
         var results = await host.Get<YandexMusicAlbumProvider>().GetSearchResults(new AlbumInfo { Name = "Маяк", AlbumArtists = ["Северный Ветер"] }, default);
 
@@ -64,7 +64,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job05ArtistMetadata()
+    public async Task ArtistMetadata()
     {
         var result = await host.Get<YandexMusicArtistProvider>().GetMetadata(new ArtistInfo { Name = "полярная ночь" }, default);
 
@@ -74,7 +74,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job06ArtistSearch()
+    public async Task ArtistSearch()
     {
         var artist = Assert.Single(await host.Get<YandexMusicArtistProvider>().GetSearchResults(new ArtistInfo { Name = "Moroz" }, default));
 
@@ -82,7 +82,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job07CoversForTracksAlbumsAndArtists()
+    public async Task CoversForTracksAlbumsAndArtists()
     {
         var images = host.Get<YandexMusicImageProvider>();
 
@@ -102,7 +102,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job08LyricsSearchPrefersSyncedAndFetchesById()
+    public async Task LyricsSearchPrefersSyncedAndFetchesById()
     {
         var lyrics = host.Get<YandexMusicLyricProvider>();
         var found = Assert.Single(await lyrics.SearchAsync(new LyricSearchRequest { SongName = "Маяк", ArtistNames = ["Северный Ветер"] }, default));
@@ -113,7 +113,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job09CustomProviderAppliesWhatTheSongJobFound()
+    public async Task CustomProviderAppliesWhatTheSongJobFound()
     {
         var path = host.AudioFile("lighthouse-tagged.wav", 241, "Маяк", "Северный Ветер");
         await host.Get<YandexMusicSongProvider>().GetMetadata(new SongInfo { Name = "Маяк", Artists = ["Северный Ветер"], Path = path }, default);
@@ -129,7 +129,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public void Job10LinksAndIdKeys()
+    public void LinksAndIdKeys()
     {
         var links = new YandexMusicExternalUrlProvider();
         var track = new Audio();
@@ -146,7 +146,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job11SignInSavesTheToken()
+    public async Task SignInSavesTheToken()
     {
         var result = await host.SignInAsync();
 
@@ -156,7 +156,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job12Status()
+    public async Task Status()
     {
         var status = (await host.Controller().Status(default)).Value!;
 
@@ -164,7 +164,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public void Job13RepairDeletesLibraryFoldersWithoutLocations()
+    public void RepairDeletesLibraryFoldersWithoutLocations()
     {
         var views = Path.Combine(host.DataDir, "root", "default");
         Directory.CreateDirectory(Path.Combine(views, "Music"));
@@ -179,7 +179,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public async Task Job14SignOutEmptiesTheTokenAndStopsTheMetadataJobs()
+    public async Task SignOutEmptiesTheTokenAndStopsTheMetadataJobs()
     {
         try
         {
@@ -195,7 +195,7 @@ public class JobTests(JellyfinFixture host)
     }
 
     [Fact]
-    public void Job15SettingsPageCoversEverySettingAndButton()
+    public void SettingsPageCoversEverySettingAndButton()
     {
         var page = Plugin.Instance!.GetPages().Single();
         using var stream = typeof(Plugin).Assembly.GetManifestResourceStream(page.EmbeddedResourcePath);

@@ -1,14 +1,14 @@
 // Stand-in for the Jellyfin server, which can't be had here: a short console program that does
-// Jellyfin's part for this plugin and no more (shared/DESIGN.md, "The host stand-in"). It lays out
+// Jellyfin's part for this plugin and no more. It lays out
 // the application paths under JELLYFIN_DATA_DIR (./jellyfin-data by default), creates the plugin
 // and its providers through one container (JellyfinServices), and runs one job a verb:
 //   serve [--urls http://127.0.0.1:8096]     the plugin's API and its settings page
-//   song <audio file>                        jobs 1, 9 and 10
-//   identify-song <audio file>               job 2
-//   album <name> [artist] [year]             jobs 3 and 4
-//   artist <name>                            jobs 5 and 6
-//   images track|album|artist <name> [artist] job 7
-//   lyrics <title> <artist> [album]          job 8
+//   song <audio file>                        song metadata, the custom provider, links
+//   identify-song <audio file>               the Identify search
+//   album <name> [artist] [year]             album metadata and search
+//   artist <name>                            artist metadata and search
+//   images track|album|artist <name> [artist] covers
+//   lyrics <title> <artist> [album]          lyrics
 using System.Globalization;
 using Jellyfin.Plugin.YandexMusic;
 using Jellyfin.Plugin.YandexMusic.Configuration;
@@ -55,12 +55,12 @@ switch (verb)
             return Fail("No match.");
         }
 
-        Console.WriteLine("== song metadata (job 1)");
+        Console.WriteLine("== song metadata");
         PrintItem(result.Item);
         var update = await services.GetRequiredService<YandexMusicAudioCustomProvider>().FetchAsync(item, new MetadataRefreshOptions(new DirectoryService(null!)), none);
-        Console.WriteLine($"== the item after the custom provider (job 9): {update}");
+        Console.WriteLine($"== the item after the custom provider: {update}");
         PrintItem(item);
-        Console.WriteLine("== links (job 10)");
+        Console.WriteLine("== links");
         PrintLinks(item);
         return 0;
     }
@@ -85,11 +85,11 @@ switch (verb)
             AlbumArtists = Arg(1) is { } artist ? [artist] : [],
             Year = int.TryParse(Arg(2), CultureInfo.InvariantCulture, out var year) ? year : null,
         };
-        return await MetadataThenSearch(services.GetRequiredService<YandexMusicAlbumProvider>(), info, "album", 3);
+        return await MetadataThenSearch(services.GetRequiredService<YandexMusicAlbumProvider>(), info, "album");
     }
 
     case "artist" when Arg(0) is { } name:
-        return await MetadataThenSearch(services.GetRequiredService<YandexMusicArtistProvider>(), new ArtistInfo { Name = name }, "artist", 5);
+        return await MetadataThenSearch(services.GetRequiredService<YandexMusicArtistProvider>(), new ArtistInfo { Name = name }, "artist");
 
     case "images" when Arg(1) is { } name:
     {
@@ -134,7 +134,7 @@ switch (verb)
             return Fail("No lyrics.");
         }
 
-        Console.WriteLine($"== search (job 8): id {found.Id}, {found.Metadata.Artist} - {found.Metadata.Title} ({found.Metadata.Album}), synced: {found.Metadata.IsSynced}, format: {found.Lyrics.Format}");
+        Console.WriteLine($"== search: id {found.Id}, {found.Metadata.Artist} - {found.Metadata.Title} ({found.Metadata.Album}), synced: {found.Metadata.IsSynced}, format: {found.Lyrics.Format}");
         Console.WriteLine(new StreamReader(found.Lyrics.Stream).ReadToEnd());
         var lyrics = await provider.GetLyricsAsync(found.Id, none);
         Console.WriteLine($"== by id {found.Id}: format {lyrics?.Format}");
@@ -146,12 +146,12 @@ switch (verb)
         return Usage();
 }
 
-static async Task<int> MetadataThenSearch<TItem, TInfo>(IRemoteMetadataProvider<TItem, TInfo> provider, TInfo info, string kind, int job)
+static async Task<int> MetadataThenSearch<TItem, TInfo>(IRemoteMetadataProvider<TItem, TInfo> provider, TInfo info, string kind)
     where TItem : BaseItem, IHasLookupInfo<TInfo>, new()
     where TInfo : ItemLookupInfo, new()
 {
     var result = await provider.GetMetadata(info, CancellationToken.None);
-    Console.WriteLine($"== {kind} metadata (job {job})");
+    Console.WriteLine($"== {kind} metadata");
     if (result.HasMetadata)
     {
         PrintItem(result.Item);
@@ -161,7 +161,7 @@ static async Task<int> MetadataThenSearch<TItem, TInfo>(IRemoteMetadataProvider<
         Console.WriteLine("No match.");
     }
 
-    Console.WriteLine($"== {kind} search (job {job + 1})");
+    Console.WriteLine($"== {kind} search");
     return PrintResults(await provider.GetSearchResults(info, CancellationToken.None)) | (result.HasMetadata ? 0 : 1);
 }
 

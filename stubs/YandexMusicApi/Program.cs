@@ -1,5 +1,5 @@
 // Stand-in for the Yandex Music API and OAuth servers, which can't be reached from here. It answers
-// the protocol the plugin speaks (shared/DESIGN.md) from catalogue.json beside it: search matches
+// the protocol the plugin speaks from catalogue.json beside it: search matches
 // the query's words against artists and titles, lookups go by id, and the OAuth device flow runs
 // for real, with a page of its own (/device) where a person confirms or refuses a user code.
 // Start: dotnet run --project stubs/YandexMusicApi -- --urls http://127.0.0.1:5080
