@@ -29,9 +29,9 @@ public static class JellyfinServices
     public static void Add(IServiceCollection services, string dataDir)
     {
         var paths = DispatchProxy.Create<IServerApplicationPaths, ApplicationPathsStandIn>();
-        ((ApplicationPathsStandIn)(object)paths).DataDir = Path.GetFullPath(dataDir);
+        ((ApplicationPathsStandIn)paths).DataDir = Path.GetFullPath(dataDir);
         var libraryManager = DispatchProxy.Create<ILibraryManager, LibraryManagerStandIn>();
-        ((LibraryManagerStandIn)(object)libraryManager).Paths = paths;
+        ((LibraryManagerStandIn)libraryManager).Paths = paths;
 
         services.AddLogging(logging => logging.ClearProviders()
             .AddFilter("System.Net.Http", LogLevel.Warning)
