@@ -70,7 +70,7 @@ public class YandexMusicLyricProvider : ILyricProvider, IHasOrder
                 // Duration is in 100 ns ticks, and dividing by 10,000 gives milliseconds:
                 // 1,800,000,000 ticks becomes 180,000 ms (3 min). Zero means the duration is
                 // unknown.
-                var durationMs = request.Duration.HasValue ? request.Duration.Value / TimeSpan.TicksPerMillisecond : 0;
+                var durationMs = MatchScoring.TicksToMilliseconds(request.Duration);
                 track = MatchScoring.FindBestTrack(results, request.SongName, artists, durationMs,
                     config.MatchThreshold, config.DurationToleranceSeconds, request.AlbumName)?.Track;
             }
